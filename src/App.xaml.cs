@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BelnoVo.Installer;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,8 @@
+namespace BelnoVo.Installer;
+
+public enum InstallerProgressState
+{
+    Running,
+    Completed,
+    Error
+}

@@ -1,0 +1,3 @@
+namespace BelnoVo.Installer;
+
+public sealed record InstallerResult(bool Succeeded);
