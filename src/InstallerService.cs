@@ -40,8 +40,7 @@ public sealed class InstallerService
             cancellationToken.ThrowIfCancellationRequested();
             progress.Report(new InstallerProgress("Extraindo os arquivos...", 90, InstallerProgressState.Running));
             await Task.Run(
-                () => ZipFile.ExtractToDirectory(packagePath, installerPaths.InstallDirectory, overwriteFiles: true),
-                cancellationToken);
+                () => ZipFile.ExtractToDirectory(packagePath, installerPaths.InstallDirectory, overwriteFiles: true));
 
             failure = "Falha ao criar o atalho";
             cancellationToken.ThrowIfCancellationRequested();
@@ -78,7 +77,7 @@ public sealed class InstallerService
             failure = "Falha ao remover os arquivos";
             cancellationToken.ThrowIfCancellationRequested();
             progress.Report(new InstallerProgress("Removendo os arquivos...", 40, InstallerProgressState.Running));
-            await Task.Run(() => Directory.Delete(installerPaths.InstallDirectory, recursive: true), cancellationToken);
+            await Task.Run(() => Directory.Delete(installerPaths.InstallDirectory, recursive: true));
 
             progress.Report(new InstallerProgress("BelnoVo desinstalado com sucesso.", 100, InstallerProgressState.Completed));
             return new InstallerResult(true);
