@@ -323,8 +323,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         try
         {
             var installResult = await _installerService
-                .InstallOrUpdateAsync(progress, _installationCancellationTokenSource.Token)
-                ;
+                .InstallOrUpdateAsync(progress, _installationCancellationTokenSource.Token);
             _installSucceeded = installResult.Succeeded;
 
             ActionButtonText = "Fechar";
