@@ -69,7 +69,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     public string StatusMessage
     {
@@ -417,6 +417,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
     {
-        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
